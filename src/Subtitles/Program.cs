@@ -22,38 +22,38 @@ namespace Subtitles
         public static ShellMenuItem menuPreferences = null;  
         public static ShellMenuItem menuBestSubtitle = null;  
         public static string menuItemExtensions = "3g2,3gp,3gp2,3gpp,60d,ajp,asf,asx,avchd,avi,bik,bix,box,cam,dat,divx,dmf,dv,dvr-ms,evo,flc,fli,flic,flv,flx,gvi,gvp,h264,m1v,m2p,m2ts,m2v,m4e,m4v,mjp,mjpeg,mjpg,mkv,moov,mov,movhd,movie,movx,mp4,mpe,mpeg,mpg,mpv,mpv2,mxf,nsv,nut,ogg,ogm,omf,ps,qt,ram,rm,rmvb,swf,ts,vfw,vid,video,viv,vivo,vob,vro,wm,wmv,wmx,wrap,wvx,wx,x264,xvid";
-        public static string ara = "ara", ara_path = Application.StartupPath + "\\flags\\arabic.gif";
-        public static string bos = "bos", bos_path = Application.StartupPath + "\\flags\\bosnian.gif";
-        public static string bul = "bul", bul_path = Application.StartupPath + "\\flags\\bulgarian.gif";
-        public static string hrv = "hrv", hrv_path = Application.StartupPath + "\\flags\\croatian.gif";
-        public static string cze = "cze", cze_path = Application.StartupPath + "\\flags\\czech.gif";
-        public static string dan = "dan", dan_path = Application.StartupPath + "\\flags\\danish.gif";
-        public static string deu = "deu", deu_path = Application.StartupPath + "\\flags\\deutsch.gif";
-        public static string nld = "nld", nld_path = Application.StartupPath + "\\flags\\dutch.gif";
-        public static string eng = "eng", eng_path = Application.StartupPath + "\\flags\\english.gif";
-        public static string est = "est", est_path = Application.StartupPath + "\\flags\\estonian.gif";
-        public static string fsi = "fsi", fsi_path = Application.StartupPath + "\\flags\\farsi.gif";
-        public static string fin = "fin", fin_path = Application.StartupPath + "\\flags\\finnish.gif";
-        public static string fra = "fra", fra_path = Application.StartupPath + "\\flags\\french.gif";
-        public static string grc = "grc", grc_path = Application.StartupPath + "\\flags\\greek.gif";
-        public static string isr = "isr", isr_path = Application.StartupPath + "\\flags\\hebrew.gif";
-        public static string hun = "hun", hun_path = Application.StartupPath + "\\flags\\hungarian.gif";
-        public static string ind = "ind", ind_path = Application.StartupPath + "\\flags\\indonesian.gif";
-        public static string ita = "ita", ita_path = Application.StartupPath + "\\flags\\italian.gif";
-        public static string nor = "nor", nor_path = Application.StartupPath + "\\flags\\norwegian.gif";
-        public static string pol = "pol", pol_path = Application.StartupPath + "\\flags\\polish.gif";
-        public static string por = "por", por_path = Application.StartupPath + "\\flags\\portuguese.gif";
-        public static string bra = "bra", bra_path = Application.StartupPath + "\\flags\\Portuguese-br.gif";
-        public static string rum = "rum", rum_path = Application.StartupPath + "\\flags\\romanian.gif";
-        public static string rus = "rus", rus_path = Application.StartupPath + "\\flags\\russian.gif";
-        public static string zaf = "zaf", zaf_path = Application.StartupPath + "\\flags\\serbian.gif";
-        public static string slk = "slk", slk_path = Application.StartupPath + "\\flags\\slovak.gif";
-        public static string slv = "slv", slv_path = Application.StartupPath + "\\flags\\slovenian.gif";
-        public static string spa = "spa", spa_path = Application.StartupPath + "\\flags\\spanish.gif";
-        public static string swe = "swe", swe_path = Application.StartupPath + "\\flags\\swedish.gif";
-        public static string tur = "tur", tur_path = Application.StartupPath + "\\flags\\turkish.gif";
+        public static string ara = "ara", ara_path = Application.StartupPath + "/flags/arabic.gif";
+        public static string bos = "bos", bos_path = Application.StartupPath + "/flags/bosnian.gif";
+        public static string bul = "bul", bul_path = Application.StartupPath + "/flags/bulgarian.gif";
+        public static string hrv = "hrv", hrv_path = Application.StartupPath + "/flags/croatian.gif";
+        public static string cze = "cze", cze_path = Application.StartupPath + "/flags/czech.gif";
+        public static string dan = "dan", dan_path = Application.StartupPath + "/flags/danish.gif";
+        public static string deu = "deu", deu_path = Application.StartupPath + "/flags/deutsch.gif";
+        public static string nld = "nld", nld_path = Application.StartupPath + "/flags/dutch.gif";
+        public static string eng = "eng", eng_path = Application.StartupPath + "/flags/english.gif";
+        public static string est = "est", est_path = Application.StartupPath + "/flags/estonian.gif";
+        public static string fsi = "fsi", fsi_path = Application.StartupPath + "/flags/farsi.gif";
+        public static string fin = "fin", fin_path = Application.StartupPath + "/flags/finnish.gif";
+        public static string fra = "fra", fra_path = Application.StartupPath + "/flags/french.gif";
+        public static string grc = "grc", grc_path = Application.StartupPath + "/flags/greek.gif";
+        public static string isr = "isr", isr_path = Application.StartupPath + "/flags/hebrew.gif";
+        public static string hun = "hun", hun_path = Application.StartupPath + "/flags/hungarian.gif";
+        public static string ind = "ind", ind_path = Application.StartupPath + "/flags/indonesian.gif";
+        public static string ita = "ita", ita_path = Application.StartupPath + "/flags/italian.gif";
+        public static string nor = "nor", nor_path = Application.StartupPath + "/flags/norwegian.gif";
+        public static string pol = "pol", pol_path = Application.StartupPath + "/flags/polish.gif";
+        public static string por = "por", por_path = Application.StartupPath + "/flags/portuguese.gif";
+        public static string bra = "bra", bra_path = Application.StartupPath + "/flags/Portuguese-br.gif";
+        public static string rum = "rum", rum_path = Application.StartupPath + "/flags/romanian.gif";
+        public static string rus = "rus", rus_path = Application.StartupPath + "/flags/russian.gif";
+        public static string zaf = "zaf", zaf_path = Application.StartupPath + "/flags/serbian.gif";
+        public static string slk = "slk", slk_path = Application.StartupPath + "/flags/slovak.gif";
+        public static string slv = "slv", slv_path = Application.StartupPath + "/flags/slovenian.gif";
+        public static string spa = "spa", spa_path = Application.StartupPath + "/flags/spanish.gif";
+        public static string swe = "swe", swe_path = Application.StartupPath + "/flags/swedish.gif";
+        public static string tur = "tur", tur_path = Application.StartupPath + "/flags/turkish.gif";
         public static string face_path = Application.StartupPath + "\\flags\\facebook.gif";
-        public static string lupa_path = Application.StartupPath + "\\flags\\lupa.gif";
+        public static string lupa_path = Application.StartupPath + "/flags/lupa.gif";
 
         /// <summary>
         /// Ponto de entrada principal para o aplicativo.
@@ -89,7 +89,7 @@ namespace Subtitles
                                 ComputeMovieHash(
                                     ArrayToString(ShellMenu.StartupCommand.FilesDirectoriesDrivesAddresses)
                                 )) + "-" +
-                            ShellMenu.StartupCommand.FilesAddresses[0].Substring(ShellMenu.StartupCommand.FilesAddresses[0].LastIndexOf("\\") + 1) + ".htm"
+                            ShellMenu.StartupCommand.FilesAddresses[0].Substring(ShellMenu.StartupCommand.FilesAddresses[0].LastIndexOf(Path.DirectorySeparatorChar) + 1) + ".htm"
                             );
 
                     }
