@@ -82,7 +82,7 @@ namespace WindowsShellMenu
 
         public ShellMenuItem Add(string text, ShellMenuItemCommand command, ShellMenuItemIcon icon, string extensions, ShellMenuItem parent = null)
         {
-            ShellMenuItem item = new ShellMenuItem { Text = text, Command = command, Icon = icon, Extensions = extensions, Parent = parent };
+            ShellMenuItem item = new ShellMenuItem { Text = text, Command = command, Extensions = extensions, Parent = parent };
             items.Add(item);
             return item;
         }
@@ -101,17 +101,17 @@ namespace WindowsShellMenu
     {
         internal string Text, Extensions;
         internal ShellMenuItemCommand Command;
-        internal ShellMenuItemIcon Icon;
         internal ShellMenuItem Parent;
     }
 
+    /// <summary>
+    /// Explorer draws the icons; the saved menu does not keep them.
+    /// </summary>
     public class ShellMenuItemIcon
     {
-        internal Image Image;
-
         public static ShellMenuItemIcon FromImage(Image image)
         {
-            return new ShellMenuItemIcon { Image = image };
+            return new ShellMenuItemIcon();
         }
     }
 
