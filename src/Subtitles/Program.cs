@@ -87,7 +87,7 @@ namespace Subtitles
                             ShellMenu.StartupCommand.Arguments[1] + "-" +
                             ToHexadecimal(
                                 ComputeMovieHash(
-                                    ArrayToString(ShellMenu.StartupCommand.FilesDirectoriesDrivesAddresses)
+                                    ShellMenu.StartupCommand.FilesAddresses[0]
                                 )) + "-" +
                             ShellMenu.StartupCommand.FilesAddresses[0].Substring(ShellMenu.StartupCommand.FilesAddresses[0].LastIndexOf(Path.DirectorySeparatorChar) + 1) + ".htm"
                             );

@@ -87,6 +87,15 @@ namespace Subtitles.Tests
         }
 
         [Fact]
+        public void SearchWithTwoSelectedFilesUsesTheFirst()
+        {
+            string movie = Path.Combine(folder, "movie.avi"), other = Path.Combine(folder, "other.avi");
+            File.WriteAllBytes(movie, Enumerable.Range(0, 4096).Select(i => (byte)(i % 251)).ToArray());
+            File.WriteAllBytes(other, new byte[5000]);
+            Assert.Contains(":http://www.moviecaptions.example/hash-eng-87735f4b37231d0c-movie.avi.htm]", Run("com", "eng", movie, other).Output);
+        }
+
+        [Fact]
         public void LaunchWithoutArgumentsDoesNothing()
         {
             var run = Run();
