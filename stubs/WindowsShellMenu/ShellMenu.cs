@@ -135,14 +135,13 @@ namespace WindowsShellMenu
     }
 
     /// <summary>
-    /// The command line this program was started with: existing files, existing folders, and the
-    /// other arguments in order.
+    /// The command line this program was started with: existing files, and the arguments that
+    /// are neither files nor folders, in order.
     /// </summary>
     public class StartupCommand
     {
         public readonly List<string> Arguments = new List<string>();
         public readonly List<string> FilesAddresses = new List<string>();
-        public readonly List<string> FilesDirectoriesDrivesAddresses = new List<string>();
 
         internal StartupCommand(IEnumerable<string> arguments)
         {
@@ -150,9 +149,7 @@ namespace WindowsShellMenu
             {
                 if (File.Exists(argument))
                     FilesAddresses.Add(argument);
-                if (File.Exists(argument) || Directory.Exists(argument))
-                    FilesDirectoriesDrivesAddresses.Add(argument);
-                else
+                else if (!Directory.Exists(argument))
                     Arguments.Add(argument);
             }
         }
