@@ -219,12 +219,12 @@ namespace Subtitles
             // running, which avoids a second desktop shell.
             Process startPrcs = new Process();
             foreach (Process prcs in Process.GetProcesses())
-                if (prcs.ProcessName.ToString() == "explorer")
+                if (prcs.ProcessName == "explorer")
                     prcs.Kill();
             Thread.Sleep(5000);
             bool nao = false;
             foreach (Process prc in Process.GetProcesses())
-                if (prc.ProcessName.ToString() == "explorer")
+                if (prc.ProcessName == "explorer")
                     nao = true;
             
             if (!nao)
