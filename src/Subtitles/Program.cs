@@ -222,12 +222,12 @@ namespace Subtitles
                 if (prcs.ProcessName == "explorer")
                     prcs.Kill();
             Thread.Sleep(5000);
-            bool nao = false;
+            bool explorerRunning = false;
             foreach (Process prc in Process.GetProcesses())
                 if (prc.ProcessName == "explorer")
-                    nao = true;
+                    explorerRunning = true;
             
-            if (!nao)
+            if (!explorerRunning)
             {
                 startPrcs.StartInfo.FileName = "explorer.exe";
                 startPrcs.Start();
